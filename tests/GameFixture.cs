@@ -53,6 +53,36 @@ namespace Tests
             public void Dispose() => undo();
         }
 
+        protected static string Plugin(string name) => Path.Combine(GameFixture.Plugins, name + ".dll");
+
+        protected static CharacterBody Player(string name = "Player")
+        {
+            CharacterBody body = World.SpawnPlayer(name).GetBody();
+            Loop.Frame();
+            return body;
+        }
+
+        protected static CharacterBody Monster(string bodyName = "EnemyBody")
+        {
+            CharacterBody body = World.SpawnMonster(bodyName).GetBody();
+            Loop.Frame();
+            return body;
+        }
+
+        /// <summary>Holds the modifiers and the key for one frame, then lets go.</summary>
+        protected static void Press(KeyCode key, params KeyCode[] modifiers)
+        {
+            foreach (KeyCode k in modifiers.Append(key)) BepInEx.UnityInput.Current.SetKey(k, true);
+            Loop.Frame();
+            foreach (KeyCode k in modifiers.Append(key)) BepInEx.UnityInput.Current.SetKey(k, false);
+        }
+
+        protected static void Karma(int karma)
+        {
+            KarmaManager.instance.karmaEnabled = karma > 0;
+            KarmaManager.instance.karma = karma;
+        }
+
         protected static BuffDef Buff(string name)
         {
             return Enumerable.Range(0, BuffCatalog.buffCount).Select(i => BuffCatalog.GetBuffDef((BuffIndex)i)).Single(b => b.name == name);
