@@ -36,7 +36,7 @@ namespace Tests
             });
             Assert.Equal(new[] { "Play_brother_slam_impact", "Play_brother_slam_impact", "Play_brother_slam_impact", "Play_falseson_laser_attack", "Play_falseson_laser_loop" }, parry);
             Assert.Contains("Play_falseson_laser_loop", AkSoundEngine.playing.Values);
-            Assert.Equal(new[] { "Stop_falseson_laser_loop" }, Posted(() => Loop.Seconds(5f)));
+            Assert.Equal(new[] { "Stop_falseson_laser_loop" }, Posted(() => Loop.Seconds(5.1f)));
             Assert.DoesNotContain("Play_falseson_laser_loop", AkSoundEngine.playing.Values);
         }
 

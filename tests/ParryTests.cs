@@ -87,7 +87,7 @@ namespace Tests
         {
             CharacterBody player = Player();
             Press(KeyCode.T);
-            Loop.Seconds(1f);
+            Loop.Seconds(1.05f);
             Assert.False(player.HasBuff(Window));
             Assert.Equal(15, player.GetBuffCount(Cooldown));
             Loop.Seconds(1f);

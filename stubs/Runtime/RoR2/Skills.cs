@@ -22,7 +22,9 @@ namespace RoR2
 
         private void FixedUpdate()
         {
-            if (nextState != null) SetState(nextState);
+            EntityState next = nextState;
+            nextState = null;
+            if (next != null) SetState(next);
             state?.FixedUpdate();
         }
 
@@ -38,7 +40,6 @@ namespace RoR2
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetState(EntityState newState)
         {
-            nextState = null;
             state?.OnExit();
             state = newState;
             newState.outer = this;
@@ -83,8 +84,8 @@ namespace RoR2
         public bool ExecuteIfReady()
         {
             if (!CanExecute()) return false;
+            activationStateMachine.SetState((EntityState)Activator.CreateInstance(skillDef.activationState));
             stock--;
-            activationStateMachine.SetNextState((EntityState)Activator.CreateInstance(skillDef.activationState));
             return true;
         }
     }
@@ -103,14 +104,22 @@ namespace RoR2.Skills
 
 namespace RoR2.CharacterAI
 {
-    /// <summary>While every state machine of the body is in its main state, fires the first skill that can execute.</summary>
+    /// <summary>
+    /// Once every state machine of the body has been in its main state for a whole tick (the AI reacts
+    /// a tick late), fires the first skill that can execute.
+    /// </summary>
     public class BaseAI : MonoBehaviour
     {
+        private bool wasIdle;
+
         private void FixedUpdate()
         {
             var body = GetComponent<CharacterBody>();
             var skills = GetComponent<SkillLocator>();
-            if (!body.healthComponent.alive || GetComponents<EntityStateMachine>().Any(m => !m.IsInMainState())) return;
+            bool idle = body.healthComponent.alive && GetComponents<EntityStateMachine>().All(m => m.IsInMainState());
+            bool react = idle && wasIdle;
+            wasIdle = idle;
+            if (!react) return;
             foreach (GenericSkill s in new[] { skills.primary, skills.secondary, skills.utility, skills.special })
             {
                 if (s && s.ExecuteIfReady()) return;

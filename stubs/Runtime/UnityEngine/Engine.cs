@@ -9,7 +9,8 @@ namespace UnityEngine
 {
     public class Object
     {
-        public string name;
+        private string objectName;
+        public virtual string name { get => objectName; set => objectName = value; }
         internal bool destroyed;
         internal bool keep;
 
@@ -93,7 +94,7 @@ namespace UnityEngine
         private static IEnumerable<FieldInfo> Fields(Type t)
         {
             return t.GetFields(BindingFlags.Public | BindingFlags.Instance)
-                .Where(f => f.Name != nameof(Component.gameObject) && f.Name != nameof(name));
+                .Where(f => f.Name != nameof(Component.gameObject));
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object
@@ -180,6 +181,7 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject;
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
         public Transform transform => gameObject.transform;
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() where T : class => gameObject.GetComponents<T>();
@@ -281,19 +283,24 @@ namespace UnityEngine
         internal MonoBehaviour owner;
         internal IEnumerator routine;
         internal float resumeAt;
+        internal int resumeFrame;
 
+        /// <summary>Runs to the next yield: null waits for the next frame, WaitForSeconds for that much game time.</summary>
         internal bool MoveNext()
         {
             if (!routine.MoveNext()) return false;
+            resumeFrame = Time.frameCount + 1;
             resumeAt = routine.Current is WaitForSeconds w ? Time.time + w.seconds : 0f;
             return true;
         }
+
+        internal bool Due => Time.frameCount >= resumeFrame && Time.time >= resumeAt - 1e-4f;
     }
 
     public static class Time
     {
-        public static float time { get; internal set; }
-        public static float fixedTime { get; internal set; }
+        public static float time => frameCount * Loop.Step;
+        public static float fixedTime => time;
         public static float deltaTime => Loop.Step;
         public static float fixedDeltaTime => Loop.Step;
         public static int frameCount { get; internal set; }
@@ -308,14 +315,12 @@ namespace UnityEngine
         public static void Frame()
         {
             Time.frameCount++;
-            Time.time += Step;
-            Time.fixedTime += Step;
             Run("FixedUpdate");
             Run("Update");
             foreach (Coroutine co in coroutines.ToArray())
             {
                 if (!co.owner || !co.owner.gameObject.activeInHierarchy) coroutines.Remove(co);
-                else if (Time.time >= co.resumeAt - 1e-4f && coroutines.Contains(co) && !co.MoveNext()) coroutines.Remove(co);
+                else if (co.Due && coroutines.Contains(co) && !co.MoveNext()) coroutines.Remove(co);
             }
             GUI.drawn.Clear();
             Run("OnGUI");
