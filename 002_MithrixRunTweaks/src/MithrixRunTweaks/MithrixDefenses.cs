@@ -516,11 +516,15 @@ namespace MithrixRunTweaks {
 		}
 
 		// Vanilla, the orb slam costs him 8% of his current health unless the run's Karma meets the slam's requirement; -1 always spares him.
+		private static int? vanillaSlamKarma;
 		private static void FistSlamEnterPrefix() {
 			if (!p4SlamSelfDamage.Value) {
 				// This static applies to every FistSlam. It is set before the original OnEnter
-				// runs.
+				// runs, and the slam's own requirement is kept for when the setting is turned on.
+				vanillaSlamKarma = vanillaSlamKarma ?? FistSlam.requiredKarmaForNoSelfDamage;
 				FistSlam.requiredKarmaForNoSelfDamage = -1;
+			} else if (vanillaSlamKarma.HasValue) {
+				FistSlam.requiredKarmaForNoSelfDamage = vanillaSlamKarma.Value;
 			}
 		}
 
