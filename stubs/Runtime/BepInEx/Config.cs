@@ -105,7 +105,6 @@ namespace BepInEx.Configuration
     {
         private readonly ConfigFile file;
         private T value;
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
         {
@@ -127,7 +126,6 @@ namespace BepInEx.Configuration
             {
                 if (Equals(this.value, value)) return;
                 this.value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 file.OnChanged(this);
             }
         }

@@ -44,7 +44,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -62,7 +61,6 @@ namespace BepInEx
 
     public static class Paths
     {
-        public static string PluginPath { get; internal set; }
         public static string ConfigPath { get; internal set; }
     }
 
@@ -100,7 +98,6 @@ namespace BepInEx.Bootstrap
         /// </summary>
         public static void Start(string pluginPath, string configPath)
         {
-            Paths.PluginPath = pluginPath;
             Paths.ConfigPath = configPath;
             Directory.CreateDirectory(configPath);
             var found = new Dictionary<string, (Type type, BepInPlugin meta, string path)>();
@@ -144,7 +141,7 @@ namespace BepInEx.Bootstrap
                 }
             }
             log.LogInfo("Loading [" + p.meta.Name + " " + p.meta.Version + "]");
-            var info = new PluginInfo { Metadata = p.meta, Location = p.path };
+            var info = new PluginInfo { Metadata = p.meta };
             PluginInfos[guid] = info;
             try
             {

@@ -109,20 +109,12 @@ namespace RoR2
         public static Language currentLanguage { get; private set; }
         public static event Action onCurrentLanguageChanged;
 
-        public readonly string name;
         public readonly Dictionary<string, string> stringsByToken = new Dictionary<string, string>();
-
-        private Language(string name) { this.name = name; }
-
-        public static Language Find(string name)
-        {
-            if (!languages.TryGetValue(name, out Language l)) languages[name] = l = new Language(name);
-            return l;
-        }
 
         public static void SetCurrentLanguage(string name)
         {
-            currentLanguage = Find(name);
+            if (!languages.TryGetValue(name, out Language l)) languages[name] = l = new Language();
+            currentLanguage = l;
             onCurrentLanguageChanged?.Invoke();
         }
 
@@ -139,8 +131,6 @@ namespace RoR2
     public struct ConCommandArgs
     {
         public NetworkUser sender;
-        public string commandName;
-        public List<string> userArgs;
     }
 
     public class Console : MonoBehaviour
@@ -159,7 +149,7 @@ namespace RoR2
 
         private void Awake() => instance = this;
 
-        /// <summary>Runs the command named first in the text, the rest being its arguments; the host is the server, so every command runs here.</summary>
+        /// <summary>Runs the command named first in the text; the host is the server, so every command runs here.</summary>
         public void SubmitCmd(NetworkUser sender, string cmd, bool recordSubmit = false)
         {
             string[] words = cmd.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -169,7 +159,7 @@ namespace RoR2
                 System.Console.WriteLine("[Warning:   Console] Unknown command: " + words[0]);
                 return;
             }
-            c.action(new ConCommandArgs { sender = sender, commandName = words[0], userArgs = words.Skip(1).ToList() });
+            c.action(new ConCommandArgs { sender = sender });
         }
     }
 }
@@ -179,7 +169,6 @@ namespace RoR2.ContentManagement
     public class NamedAssetCollection<T> : IEnumerable<T>
     {
         private readonly List<T> assets = new List<T>();
-        public int Length => assets.Count;
         public void Add(T[] newAssets) => assets.AddRange(newAssets);
         public IEnumerator<T> GetEnumerator() => assets.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -32,7 +32,7 @@ namespace RoR2.UI
     /// <summary>The HUD's row of buff icons for the local player's body, refreshed every frame.</summary>
     public class BuffDisplay : MonoBehaviour
     {
-        public readonly List<BuffIcon> icons = new List<BuffIcon>();
+        private readonly List<BuffIcon> icons = new List<BuffIcon>();
 
         private void Update()
         {

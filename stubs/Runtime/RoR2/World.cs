@@ -93,8 +93,6 @@ namespace RoR2
         public struct SpawnResult
         {
             public GameObject spawnedInstance;
-            public DirectorSpawnRequest spawnRequest;
-            public bool success;
         }
 
         public GameObject prefab;
@@ -128,7 +126,7 @@ namespace RoR2
                 at += new Vector3(request.rng.RangeFloat(rule.minDistance, rule.maxDistance), 0f, 0f);
             }
             GameObject spawned = request.spawnCard.DoSpawn(at, request);
-            request.onSpawnedServer?.Invoke(new SpawnCard.SpawnResult { spawnedInstance = spawned, spawnRequest = request, success = true });
+            request.onSpawnedServer?.Invoke(new SpawnCard.SpawnResult { spawnedInstance = spawned });
             return spawned;
         }
     }

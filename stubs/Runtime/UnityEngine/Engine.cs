@@ -42,11 +42,11 @@ namespace UnityEngine
             else o.destroyed = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object
+        /// <summary>Copies the object with its children and components: their public fields, with references inside the copy pointing into it.</summary>
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
-            if (!(original is GameObject prefab)) return original;
             var map = new Dictionary<object, object>();
-            GameObject copy = Copy(prefab, null, map);
+            GameObject copy = Copy(original, null, map);
             foreach (var pair in map)
             {
                 if (!(pair.Key is Component from)) continue;
@@ -59,15 +59,9 @@ namespace UnityEngine
                     f.SetValue(pair.Value, v);
                 }
             }
-            copy.name = prefab.name + "(Clone)";
+            copy.name = original.name + "(Clone)";
+            copy.transform.position = position;
             copy.Activate();
-            return copy as T;
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            T copy = Instantiate(original);
-            if (copy is GameObject go) go.transform.position = position;
             return copy;
         }
 
@@ -131,12 +125,11 @@ namespace UnityEngine
             foreach (Transform t in transform.GetComponentsInChildren<Transform>(true))
             {
                 scene.Add(t.gameObject);
-                foreach (Component c in t.gameObject.components.ToArray()) (c as MonoBehaviour)?.Awake();
+                foreach (Component c in t.gameObject.components.ToArray()) (c as MonoBehaviour)?.SendAwake();
             }
         }
 
         public bool activeInHierarchy => activeSelf && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
 
         public void SetActive(bool value) => activeSelf = value;
 
@@ -147,7 +140,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type);
             c.gameObject = this;
             components.Add(c);
-            if (!prefab && transform.root.gameObject.IsInScene) (c as MonoBehaviour)?.Awake();
+            if (!prefab && transform.root.gameObject.IsInScene) (c as MonoBehaviour)?.SendAwake();
             return c;
         }
 
@@ -217,7 +210,7 @@ namespace UnityEngine
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         internal bool awoken, started;
 
-        internal void Awake()
+        internal void SendAwake()
         {
             if (awoken) return;
             awoken = true;
@@ -249,8 +242,6 @@ namespace UnityEngine
             if (co.MoveNext()) Loop.coroutines.Add(co);
             return co;
         }
-
-        public void StopAllCoroutines() => Loop.coroutines.RemoveAll(c => c.owner == this);
     }
 
     public class ScriptableObject : Object
@@ -301,7 +292,6 @@ namespace UnityEngine
     {
         public static float time => frameCount * Loop.Step;
         public static float fixedTime => time;
-        public static float deltaTime => Loop.Step;
         public static float fixedDeltaTime => Loop.Step;
         public static int frameCount { get; internal set; }
     }
