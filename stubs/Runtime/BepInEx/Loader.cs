@@ -100,7 +100,7 @@ namespace BepInEx.Bootstrap
         {
             Paths.ConfigPath = configPath;
             Directory.CreateDirectory(configPath);
-            var found = new Dictionary<string, (Type type, BepInPlugin meta, string path)>();
+            var found = new Dictionary<string, (Type type, BepInPlugin meta)>();
             foreach (string dll in Directory.GetFiles(pluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
             {
                 Type[] types;
@@ -119,7 +119,7 @@ namespace BepInEx.Bootstrap
                 foreach (Type t in types)
                 {
                     BepInPlugin meta = t.IsSubclassOf(typeof(BaseUnityPlugin)) && !t.IsAbstract ? t.GetCustomAttribute<BepInPlugin>() : null;
-                    if (meta != null) found[meta.GUID] = (t, meta, dll);
+                    if (meta != null) found[meta.GUID] = (t, meta);
                 }
             }
             var manager = new GameObject("BepInEx_Manager");
@@ -128,7 +128,7 @@ namespace BepInEx.Bootstrap
             foreach (string guid in found.Keys.OrderBy(g => g, StringComparer.Ordinal)) Load(guid, found, visiting, manager);
         }
 
-        private static bool Load(string guid, Dictionary<string, (Type type, BepInPlugin meta, string path)> found, HashSet<string> visiting, GameObject manager)
+        private static bool Load(string guid, Dictionary<string, (Type type, BepInPlugin meta)> found, HashSet<string> visiting, GameObject manager)
         {
             if (PluginInfos.ContainsKey(guid)) return true;
             if (!found.TryGetValue(guid, out var p) || !visiting.Add(guid)) return false;
