@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using EntityStates.Missions.BrotherEncounter;
 using Game;
 using RoR2;
@@ -144,7 +145,14 @@ namespace Tests
             RoR2Application.onLoad();
             Assert.Equal((2000f, 600f), (p1.baseMaxHealth, p1.levelMaxHealth));
             Assert.Equal((2800f, 840f), (p4.baseMaxHealth, p4.levelMaxHealth));
-            Assert.Equal(2000f, Monster("BrotherBody").healthComponent.health);
+            EntityStateMachine fight = World.MoonArena();
+            foreach ((int phase, EntityStates.EntityState state, float health) in new (int, EntityStates.EntityState, float)[] { (1, new Phase1(), 2000f), (3, new Phase3(), 2000f), (4, new Phase4(), 2800f) })
+            {
+                fight.SetNextState(state);
+                Loop.Frame();
+                CharacterMaster mithrix = fight.transform.Find("BrotherEncounter, Phase " + phase).GetComponent<CombatSquad>().readOnlyMembersList.Single();
+                Assert.Equal(health, mithrix.GetBody().healthComponent.health);
+            }
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace Game
             GameObject brother = Brother("BrotherBody", 1000f, armorEffect);
             Addressables.assets["RoR2/Base/Brother/BrotherBody.prefab"] = brother;
             Bank(brother, "char_brother", false);
-            GameObject p3 = Brother("BrotherHurtBodyP3", 1000f, armorEffect);
+            Brother("BrotherHurtBodyP3", 1000f, armorEffect);
             GameObject hurt = Brother("BrotherHurtBody", 1400f, armorEffect);
             Machine(hurt, "Body");
             Machine(hurt, "Weapon");
@@ -61,7 +61,6 @@ namespace Game
             Card("cscLunarGolem", Body("LunarGolemBody", 400f, TeamIndex.Monster), "RoR2/Base/LunarGolem/cscLunarGolem.asset");
             Card("cscLunarExploder", Body("LunarExploderBody", 150f, TeamIndex.Monster), "RoR2/Base/LunarExploder/cscLunarExploder.asset");
             Card("cscBrother", brother, null);
-            Card("cscBrotherHurtP3", p3, null);
             Card("cscBrotherHurt", hurt, null);
 
             // Effects whose components name the sounds that the parry's special values look for.

@@ -90,7 +90,7 @@ namespace Game
             Encounter(arena, 1, (cards["cscBrother"], null));
             GameObject p2 = Encounter(arena, 2, (cards["cscLunarWisp"], Point(0f)), (cards["cscLunarWisp"], Point(10f)), (cards["cscLunarGolem"], Point(20f)), (cards["cscLunarGolem"], Point(30f)));
             Spawners(p2, "cscLunarWisp", "cscLunarExploder");
-            Spawners(Encounter(arena, 3, (cards["cscBrotherHurtP3"], null)), "cscLunarGolem");
+            Spawners(Encounter(arena, 3, (cards["cscBrother"], null)), "cscLunarGolem");
             Encounter(arena, 4, (cards["cscBrotherHurt"], null));
             return machine;
         }
