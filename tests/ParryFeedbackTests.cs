@@ -38,6 +38,22 @@ namespace Tests
             Assert.Contains("Play_falseson_laser_loop", AkSoundEngine.playing.Values);
             Assert.Equal(new[] { "Stop_falseson_laser_loop" }, Posted(() => Loop.Seconds(5.1f)));
             Assert.DoesNotContain("Play_falseson_laser_loop", AkSoundEngine.playing.Values);
+
+            // A second parry within the laser's time plays its own full laser.
+            using (Set(Parry, "Timing", "DamageBoostTime", 1f))
+            using (Set(Parry, "Timing", "Cooldown", 1f))
+            {
+                World.NewStage();
+                player = Player();
+                Press(KeyCode.T);
+                World.Hit(player, 30f, Monster().gameObject);
+                Loop.Seconds(2.1f);
+                Press(KeyCode.T);
+                World.Hit(player, 30f, Monster().gameObject);
+                Loop.Seconds(4f);
+                Assert.Contains("Play_falseson_laser_loop", AkSoundEngine.playing.Values);
+                Assert.Equal(new[] { "Stop_falseson_laser_loop" }, Posted(() => Loop.Seconds(1.2f)));
+            }
         }
 
         [Fact]

@@ -33,6 +33,7 @@ namespace Parry
         // Plays the False Son laser's attack and loop sounds for a configured time, then stops them.
         private List<uint> laserIds;
         private string laserStop;   // the laser's stop-loop sound, played once on stop
+        private Coroutine laserRun;   // the running laser, cancelled when a new parry starts another
 
         private IEnumerator FalseSonLaser()
         {
@@ -114,7 +115,10 @@ namespace Parry
                     ParryPlugin.ParryRepeat.Value);
                 // The null guard lets a missing setting count as no match.
                 if ((ParryPlugin.ParrySound.Value ?? string.Empty).Contains("@falseson_laser"))
-                    StartCoroutine(FalseSonLaser());
+                {
+                    if (laserRun != null) StopCoroutine(laserRun);
+                    laserRun = StartCoroutine(FalseSonLaser());
+                }
             }
             // Stored for the next frame's edge checks; OnGUI reads these too.
             wasWindow = w; wasParried = p; invuln = ParryPlugin.Has(body, ParryPlugin.InvulnBuff);

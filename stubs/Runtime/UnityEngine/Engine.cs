@@ -242,6 +242,8 @@ namespace UnityEngine
             if (co.MoveNext()) Loop.coroutines.Add(co);
             return co;
         }
+
+        public void StopCoroutine(Coroutine routine) => Loop.coroutines.Remove(routine);
     }
 
     public class ScriptableObject : Object
