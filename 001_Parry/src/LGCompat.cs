@@ -17,7 +17,7 @@ namespace Parry
         private static readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
         internal static Func<Dictionary<string, string>> Builder;
 
-        internal static void Init(HarmonyLib.Harmony h)
+        internal static void Init(Harmony h)
         {
             // Guards against a second Init, which would subscribe Apply twice and install both
             // Harmony patches again.
@@ -76,7 +76,7 @@ namespace Parry
             catch { }
         }
 
-        internal static Dictionary<RoR2.BuffDef, System.Func<string>> IconText = new Dictionary<RoR2.BuffDef, System.Func<string>>();
+        internal static Dictionary<BuffDef, Func<string>> IconText = new Dictionary<BuffDef, Func<string>>();
 
         // The registered text func is asked on every icon refresh, so the shown text stays current.
         private static FieldInfo fStack;
@@ -84,7 +84,7 @@ namespace Parry
         {
             try
             {
-                if (!__instance || !__instance.buffDef || !IconText.TryGetValue(__instance.buffDef, out System.Func<string> f)) return;
+                if (!__instance || !__instance.buffDef || !IconText.TryGetValue(__instance.buffDef, out Func<string> f)) return;
                 // Looked up once and cached; if the field isn't found it stays null and the lookup
                 // repeats on each refresh.
                 if (fStack == null) fStack = AccessTools.Field(typeof(BuffIcon), "stackCount");

@@ -82,7 +82,7 @@ namespace Parry
         {
             try
             {
-                foreach (RoR2.UI.ChatBox c in FindObjectsOfType<RoR2.UI.ChatBox>())
+                foreach (ChatBox c in FindObjectsOfType<ChatBox>())
                     if (c && c.showInput) return true;
             }
             catch { }

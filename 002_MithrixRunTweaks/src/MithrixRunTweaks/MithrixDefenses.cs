@@ -225,7 +225,7 @@ namespace MithrixRunTweaks {
 
 		// Boss phase tracking: the encounter's phase states end in their phase number. SetState is patched for every entity state, so only the
 		// state's type name is checked.
-		private static void SetStatePostfix(EntityStates.EntityState newState) {
+		private static void SetStatePostfix(EntityState newState) {
 			if (newState == null) {
 				return;
 			}
@@ -235,7 +235,7 @@ namespace MithrixRunTweaks {
 				P4StateEntered(newState);
 			} catch {
 			}
-			var t = ((object)newState).GetType().FullName;
+			var t = newState.GetType().FullName;
 			// Only the last character is parsed, so a name ending in "Phase4" gives 4. Encounter
 			// state names that don't end in a digit leave the phase as it was.
 			if (t != null && t.StartsWith("EntityStates.Missions.BrotherEncounter.Phase", StringComparison.Ordinal) && int.TryParse(t.Substring(t.Length - 1), out var phase)) {
@@ -429,7 +429,7 @@ namespace MithrixRunTweaks {
 		}
 
 		// Runs on every state change: counts the shards of a needle burst and moves the pattern on when the slam starts or the pizza ends.
-		private static void P4StateEntered(EntityStates.EntityState newState) {
+		private static void P4StateEntered(EntityState newState) {
 			if (p4Steps.Length == 0 || !NetworkServer.active) {
 				return;
 			}

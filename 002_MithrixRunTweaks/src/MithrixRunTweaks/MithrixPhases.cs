@@ -8,7 +8,6 @@ using RoR2.Artifacts;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
-using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace MithrixRunTweaks
 {
@@ -75,8 +74,7 @@ namespace MithrixRunTweaks
         {
             try
             {
-                AsyncOperationHandle<SpawnCard> handle = Addressables.LoadAssetAsync<SpawnCard>(key);
-                SpawnCard card = handle.WaitForCompletion();
+                SpawnCard card = Addressables.LoadAssetAsync<SpawnCard>(key).WaitForCompletion();
                 if (card) return card;
             }
             catch { }
@@ -219,7 +217,7 @@ namespace MithrixRunTweaks
             var request = new DirectorSpawnRequest(card, placement, rng)
             {
                 ignoreTeamMemberLimit = true,
-                teamIndexOverride = new TeamIndex?(enc.teamIndex)
+                teamIndexOverride = enc.teamIndex
             };
             request.onSpawnedServer += (SpawnCard.SpawnResult result) =>
             {
